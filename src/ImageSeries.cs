@@ -1,0 +1,7 @@
+namespace BioImageOperation {
+    /// <summary>
+    /// Declared unsafe so members may use pointers; the body is currently empty.
+    /// </summary>
+    public unsafe struct ImageSeries {
+    }
+}

@@ -1,0 +1,15 @@
+namespace BioImageOperation
+{
+    /// <summary>
+    /// Declared unsafe so members may use pointers; the body is currently empty.
+    /// </summary>
+    unsafe struct ParamRange
+    {
+    };
+    unsafe struct PathLink
+    {
+    };
+    unsafe struct PathNode
+    {
+    };
+}
