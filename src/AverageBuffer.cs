@@ -1,3 +1,5 @@
+using BioImageOperation;
+
 namespace BioImageOperation
 {
     /// <summary>
@@ -11,4 +13,22 @@ namespace BioImageOperation
     public unsafe struct AverageBuffer
     {
     }
+    public unsafe struct AccumBuffer
+    {
+    }
+}
+
+public static unsafe partial class Globals
+{
+	public static void AverageBuffer_reset(AverageBuffer *buffer)
+	{
+	}
+
+	public static void ImageSeries_reset(ImageSeries *series)
+	{
+	}
+
+	public static void AccumBuffer_reset(AccumBuffer *buffer)
+	{
+	}
 }

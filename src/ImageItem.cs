@@ -8,6 +8,8 @@ namespace BioImageOperation {
     /// Internal, so it is visible only inside this assembly.
     /// </summary>
     unsafe internal struct ImageItem {
-
+        public System.IntPtr label;
+        public cv.Mat image;
+        public ImageItem *next;
     }
 }

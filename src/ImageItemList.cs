@@ -1,9 +1,8 @@
 namespace BioImageOperation {
     /// <summary>
-    /// Declared unsafe so members may use pointers; the body is currently empty.
+    /// Declared unsafe so members may use pointers; a linked list of labelled images.
     /// </summary>
     public unsafe struct ImageItemList {
-
-
+        internal ImageItem *first;
     }
 }

@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using BioImageOperation;
 
 namespace BioImageOperation {
     /// <summary>
@@ -10,4 +11,15 @@ namespace BioImageOperation {
     }
     unsafe struct ImageTracker {
     }
+}
+
+public static unsafe partial class Globals
+{
+	public static void ImageTrackers_reset(ImageTrackers *trackers)
+	{
+	}
+
+	public static void ImageTracker_clearTrackers(ImageTrackers *trackers)
+	{
+	}
 }

@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics;
 
 namespace BioImageOperation {
@@ -36,11 +37,18 @@ namespace BioImageOperation {
     }
 
     /// <summary>
-    /// Declared unsafe so members may use pointers; the body is currently empty.
+    /// Declared unsafe so members may use pointers; line, arguments and source are GCHandles.
     /// </summary>
     public unsafe struct ScriptOperation {
+        public ScriptOperationType type;
+        public IntPtr line, arguments, source;
+        public ScriptOperations innerOperations;
+        public cv.Mat image;
+        public int frame, frames;
     }
     public unsafe struct ScriptOperations {
+        public ScriptOperation *operations;
+        public int count, current;
     };
 
 

@@ -1,6 +1,8 @@
 using System;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
+using BioImageOperation;
 
 using static Globals;
 
@@ -32,6 +34,32 @@ public partial class ScriptProcessing: IDisposable
 	
 	public bool abort;
 	public bool debugMode;
+
+	public unsafe ScriptProcessing(Observer observer)
+	{
+		this.observer = observer;
+		this.scriptOperations = (ScriptOperations *)alloc(sizeof(ScriptOperations));
+		this.imageList = (ImageItemList *)alloc(sizeof(ImageItemList));
+		this.backgroundBuffer = (AverageBuffer *)alloc(sizeof(AverageBuffer));
+		this.averageBuffer = (AverageBuffer *)alloc(sizeof(AverageBuffer));
+		this.imageSeries = (ImageSeries *)alloc(sizeof(ImageSeries));
+		this.accumBuffer = (AccumBuffer *)alloc(sizeof(AccumBuffer));
+		this.imageTrackers = (ImageTrackers *)alloc(sizeof(ImageTrackers));
+		this.dummyImage = (cv.Mat *)alloc(sizeof(cv.Mat));
+	}
+
+	public unsafe void cleanup()
+	{
+		this.reset();
+		Marshal.FreeHGlobal((IntPtr)this.scriptOperations);
+		Marshal.FreeHGlobal((IntPtr)this.imageList);
+		Marshal.FreeHGlobal((IntPtr)this.backgroundBuffer);
+		Marshal.FreeHGlobal((IntPtr)this.averageBuffer);
+		Marshal.FreeHGlobal((IntPtr)this.imageSeries);
+		Marshal.FreeHGlobal((IntPtr)this.accumBuffer);
+		Marshal.FreeHGlobal((IntPtr)this.imageTrackers);
+		Marshal.FreeHGlobal((IntPtr)this.dummyImage);
+	}
 
 	public unsafe void reset() 
 	{ 

@@ -1,0 +1,235 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.Globalization;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
+using System.Threading;
+using BioImageOperation;
+
+/// <summary>C-style functions over the engine's unmanaged structs.</summary>
+public static unsafe partial class Globals
+{
+	public enum ArgumentLabel { None, Label, Width, Height, ColorMode, Display }
+
+	public static void *alloc(int size)
+	{
+		IntPtr memory = Marshal.AllocHGlobal(size);
+		Marshal.Copy(new byte[size], 0, memory, size);
+		return (void *)memory;
+	}
+
+	public static IntPtr toHandle(object value)
+	{
+		return GCHandle.ToIntPtr(GCHandle.Alloc(value));
+	}
+
+	public static object fromHandle(IntPtr handle)
+	{
+		return handle == IntPtr.Zero ? null : GCHandle.FromIntPtr(handle).Target;
+	}
+
+	public static void freeHandle(IntPtr handle)
+	{
+		if (handle != IntPtr.Zero) GCHandle.FromIntPtr(handle).Free();
+	}
+
+	public static bool isMatValid(cv.Mat *image)
+	{
+		return image != null && image->data != null;
+	}
+
+	public static int Mat_size(cv.Mat *image)
+	{
+		return image->rows * image->cols * image->channels;
+	}
+
+	public static void Mat_create(cv.Mat *image, int rows, int cols, int channels)
+	{
+		if (image->rows != rows || image->cols != cols || image->channels != channels)
+		{
+			Mat_free(image);
+			*image = new cv.Mat { rows = rows, cols = cols, channels = channels, data = (byte *)alloc(rows * cols * channels) };
+		}
+	}
+
+	public static void Mat_free(cv.Mat *image)
+	{
+		Marshal.FreeHGlobal((IntPtr)image->data);
+		*image = new cv.Mat();
+	}
+
+	public static void Mat_copy(cv.Mat *dest, cv.Mat *source)
+	{
+		Mat_create(dest, source->rows, source->cols, source->channels);
+		Buffer.MemoryCopy(source->data, dest->data, Mat_size(dest), Mat_size(dest));
+	}
+
+	public static Bitmap Mat_toBitmap(cv.Mat *image)
+	{
+		Bitmap bitmap = new Bitmap(image->cols, image->rows, image->channels == 4 ? PixelFormat.Format32bppArgb : PixelFormat.Format32bppRgb);
+		Mat_copyBitmap(image, bitmap, true);
+		return bitmap;
+	}
+
+	public static void Mat_fromBitmap(cv.Mat *image, Bitmap bitmap)
+	{
+		Mat_create(image, bitmap.Height, bitmap.Width, 3);
+		Mat_copyBitmap(image, bitmap, false);
+	}
+
+	static void Mat_copyBitmap(cv.Mat *image, Bitmap bitmap, bool toBitmap)
+	{
+		BitmapData data = bitmap.LockBits(new Rectangle(Point.Empty, bitmap.Size), ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
+		int channels = image->channels;
+		for (int i = 0; i < image->rows * image->cols * 4; i++)
+		{
+			byte *pixel = (byte *)data.Scan0 + i, value = image->data + i / 4 * channels + i % 4;
+			if (toBitmap) *pixel = i % 4 < channels ? *value : i % 4 < 3 ? value[-i % 4] : (byte)255;
+			else if (i % 4 < channels) *value = *pixel;
+		}
+		bitmap.UnlockBits(data);
+	}
+
+	public static void testScript(ScriptOperations *operations, string script, int level)
+	{
+		List<string> lines = new List<string>(), inner = new List<string>();
+		int indent = -1;
+		foreach (string line in script.Split('\n'))
+		{
+			int lineIndent = line.Length - line.TrimStart().Length;
+			if (line.Trim() == "") continue;
+			if (indent < 0) indent = lineIndent;
+			if (lineIndent > indent) inner[lines.Count - 1] += line + "\n";
+			else
+			{
+				lines.Add(line.Trim());
+				inner.Add("");
+			}
+		}
+		operations->operations = (ScriptOperation *)alloc(lines.Count * sizeof(ScriptOperation));
+		operations->count = lines.Count;
+		for (int i = 0; i < lines.Count; i++)
+		{
+			ScriptOperation *operation = operations->operations + i;
+			operation->line = toHandle(lines[i]);
+			try
+			{
+				ScriptOperation_compile(operation);
+			}
+			catch (Exception e)
+			{
+				throw new FormatException("Line " + lines[i] + ": " + e.Message);
+			}
+			testScript(&operation->innerOperations, inner[i], level + 1);
+		}
+	}
+
+	public static void ScriptOperation_compile(ScriptOperation *operation)
+	{
+		if (operation->arguments != IntPtr.Zero) return;
+		Match match = Regex.Match((string)fromHandle(operation->line), @"^(\w+)\((.*)\)$");
+		if (!match.Success) throw new FormatException("not Name(arguments)");
+		operation->type = (ScriptOperationType)Enum.Parse(typeof(ScriptOperationType), match.Groups[1].Value);
+		string[] arguments = new string[Enum.GetNames(typeof(ArgumentLabel)).Length];
+		foreach (Match argument in Regex.Matches(match.Groups[2].Value, @"\s*(?:(\w+)\s*=)?([^,]+)"))
+		{
+			string label = argument.Groups[1].Value;
+			arguments[label == "" ? 0 : (int)Enum.Parse(typeof(ArgumentLabel), label)] = argument.Groups[2].Value.Trim();
+		}
+		operation->arguments = toHandle(arguments);
+	}
+
+	public static string getOperationArgument(ScriptOperation *operation, ArgumentLabel label)
+	{
+		return ((string[])fromHandle(operation->arguments))[(int)label];
+	}
+
+	public static T getOperationArgument<T>(ScriptOperation *operation, ArgumentLabel label, T value)
+	{
+		string argument = getOperationArgument(operation, label);
+		if (argument == null) return value;
+		if (typeof(T).IsEnum) return (T)Enum.Parse(typeof(T), argument);
+		return (T)Convert.ChangeType(argument, typeof(T), CultureInfo.InvariantCulture);
+	}
+
+	public static ScriptOperation *ScriptOperations_next(ScriptOperations *operations)
+	{
+		if (operations->current < operations->count) return operations->operations + operations->current;
+		operations->current = 0;
+		return null;
+	}
+
+	public static void ScriptOperations_advance(ScriptOperations *operations)
+	{
+		operations->current++;
+	}
+
+	public static void ScriptOperation_close(ScriptOperation *operation)
+	{
+		IntPtr handle = Interlocked.Exchange(ref operation->source, IntPtr.Zero);
+		(fromHandle(handle) as IDisposable)?.Dispose();
+		freeHandle(handle);
+	}
+
+	public static void ScriptOperations_abort(ScriptOperations *operations)
+	{
+		for (ScriptOperation *operation = operations->operations; operation < operations->operations + operations->count; operation++)
+		{
+			ScriptOperation_close(operation);
+			ScriptOperations_abort(&operation->innerOperations);
+		}
+	}
+
+	public static void ScriptOperations_reset(ScriptOperations *operations)
+	{
+		ScriptOperations_abort(operations);
+		for (ScriptOperation *operation = operations->operations; operation < operations->operations + operations->count; operation++)
+		{
+			ScriptOperations_reset(&operation->innerOperations);
+			Mat_free(&operation->image);
+			freeHandle(operation->line);
+			freeHandle(operation->arguments);
+		}
+		Marshal.FreeHGlobal((IntPtr)operations->operations);
+		*operations = new ScriptOperations();
+	}
+
+	public static cv.Mat *ImageItemList_findLabel(ImageItemList *list, string label, bool add)
+	{
+		ImageItem *item;
+		for (item = list->first; item != null; item = item->next)
+		{
+			if ((string)fromHandle(item->label) == label) return &item->image;
+		}
+		if (!add) return null;
+		item = (ImageItem *)alloc(sizeof(ImageItem));
+		item->label = toHandle(label);
+		item->next = list->first;
+		list->first = item;
+		return &item->image;
+	}
+
+	public static void ImageItemList_reset(ImageItemList *list)
+	{
+		for (ImageItem *item = list->first; item != null; item = list->first)
+		{
+			list->first = item->next;
+			Mat_free(&item->image);
+			freeHandle(item->label);
+			Marshal.FreeHGlobal((IntPtr)item);
+		}
+	}
+
+	public static string getFolder(string filePath)
+	{
+		return Path.GetDirectoryName(Path.GetFullPath(filePath));
+	}
+
+	public static string formatException(Exception e)
+	{
+		return e.GetType().Name + ": " + e.Message;
+	}
+}
