@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Globalization;
@@ -12,13 +13,18 @@ using BioImageOperation;
 /// <summary>C-style functions over the engine's unmanaged structs.</summary>
 public static unsafe partial class Globals
 {
-	public enum ArgumentLabel { None, Label, Width, Height, ColorMode, Display }
+	public enum ArgumentLabel { None, Label, Width, Height, ColorMode, Display, Fps }
 
 	public static void *alloc(int size)
 	{
 		IntPtr memory = Marshal.AllocHGlobal(size);
 		Marshal.Copy(new byte[size], 0, memory, size);
 		return (void *)memory;
+	}
+
+	public static T *alloc<T>() where T : unmanaged
+	{
+		return (T *)alloc(sizeof(T));
 	}
 
 	public static IntPtr toHandle(object value)
@@ -69,28 +75,15 @@ public static unsafe partial class Globals
 
 	public static Bitmap Mat_toBitmap(cv.Mat *image)
 	{
-		Bitmap bitmap = new Bitmap(image->cols, image->rows, image->channels == 4 ? PixelFormat.Format32bppArgb : PixelFormat.Format32bppRgb);
-		Mat_copyBitmap(image, bitmap, true);
-		return bitmap;
-	}
-
-	public static void Mat_fromBitmap(cv.Mat *image, Bitmap bitmap)
-	{
-		Mat_create(image, bitmap.Height, bitmap.Width, 3);
-		Mat_copyBitmap(image, bitmap, false);
-	}
-
-	static void Mat_copyBitmap(cv.Mat *image, Bitmap bitmap, bool toBitmap)
-	{
-		BitmapData data = bitmap.LockBits(new Rectangle(Point.Empty, bitmap.Size), ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
-		int channels = image->channels;
+		Bitmap bitmap = new Bitmap(image->cols, image->rows, PixelFormat.Format32bppArgb);
+		BitmapData data = bitmap.LockBits(new Rectangle(Point.Empty, bitmap.Size), ImageLockMode.WriteOnly, bitmap.PixelFormat);
 		for (int i = 0; i < image->rows * image->cols * 4; i++)
 		{
-			byte *pixel = (byte *)data.Scan0 + i, value = image->data + i / 4 * channels + i % 4;
-			if (toBitmap) *pixel = i % 4 < channels ? *value : i % 4 < 3 ? value[-i % 4] : (byte)255;
-			else if (i % 4 < channels) *value = *pixel;
+			int c = i % 4;
+			((byte *)data.Scan0)[i] = c < image->channels ? image->data[i / 4 * image->channels + c] : c < 3 ? image->data[i / 4 * image->channels] : (byte)255;
 		}
 		bitmap.UnlockBits(data);
+		return bitmap;
 	}
 
 	public static void testScript(ScriptOperations *operations, string script, int level)
@@ -170,6 +163,13 @@ public static unsafe partial class Globals
 	public static void ScriptOperation_close(ScriptOperation *operation)
 	{
 		IntPtr handle = Interlocked.Exchange(ref operation->source, IntPtr.Zero);
+		Process process = fromHandle(handle) as Process;
+		if (process != null)
+		{
+			process.StandardInput.Close();
+			process.StandardOutput.Close();
+			process.WaitForExit();
+		}
 		(fromHandle(handle) as IDisposable)?.Dispose();
 		freeHandle(handle);
 	}
@@ -205,7 +205,7 @@ public static unsafe partial class Globals
 			if ((string)fromHandle(item->label) == label) return &item->image;
 		}
 		if (!add) return null;
-		item = (ImageItem *)alloc(sizeof(ImageItem));
+		item = alloc<ImageItem>();
 		item->label = toHandle(label);
 		item->next = list->first;
 		list->first = item;
@@ -221,6 +221,11 @@ public static unsafe partial class Globals
 			freeHandle(item->label);
 			Marshal.FreeHGlobal((IntPtr)item);
 		}
+	}
+
+	public static Process startProgram(string name, string arguments)
+	{
+		return Process.Start(new ProcessStartInfo(name, arguments) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true });
 	}
 
 	public static string getFolder(string filePath)

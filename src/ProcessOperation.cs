@@ -1,7 +1,10 @@
 using System;
+using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Globalization;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Threading;
 using BioImageOperation;
 
@@ -29,12 +32,21 @@ public partial class ScriptProcessing
 					Mat_create(output, getOperationArgument(operation, ArgumentLabel.Height, sourceHeight), getOperationArgument(operation, ArgumentLabel.Width, sourceWidth), new int[] { 1, 3, 4 }[(int)getOperationArgument(operation, ArgumentLabel.ColorMode, ImageColorMode.Color)]);
 					break;
 				case ScriptOperationType.OpenImage:
+				case ScriptOperationType.OpenVideo:
+				case ScriptOperationType.OpenCapture:
 					return processSource(operation, path);
 				case ScriptOperationType.SaveImage:
 					using (Bitmap bitmap = Mat_toBitmap(getLabelOrCurrentImage(operation, image, true)))
 					{
 						bitmap.Save(path.Replace("*", sourceFrameNumber.ToString("D4")), path.EndsWith(".jpg") ? ImageFormat.Jpeg : path.EndsWith(".bmp") ? ImageFormat.Bmp : ImageFormat.Png);
 					}
+					break;
+				case ScriptOperationType.SaveVideo:
+					image = getLabelOrCurrentImage(operation, image, true);
+					if (operation->source == IntPtr.Zero) operation->source = toHandle(startProgram("ffmpeg", "-v error -y -f rawvideo -pix_fmt " + (image->channels == 1 ? "gray" : image->channels == 3 ? "bgr24" : "bgra") + " -s " + image->cols + "x" + image->rows + " -r " + getOperationArgument(operation, ArgumentLabel.Fps, sourceFps).ToString(CultureInfo.InvariantCulture) + " -i - \"" + path + "\""));
+					byte[] frame = new byte[Mat_size(image)];
+					Marshal.Copy((IntPtr)image->data, frame, 0, frame.Length);
+					((Process)fromHandle(operation->source)).StandardInput.BaseStream.Write(frame, 0, frame.Length);
 					break;
 				case ScriptOperationType.ShowImage:
 					observer.displayImage(getLabelOrCurrentImage(operation, image, false), getOperationArgument(operation, ArgumentLabel.Display, 0));
@@ -68,26 +80,31 @@ public partial class ScriptProcessing
 		cv.Mat *output = &operation->image;
 		if (operation->source == IntPtr.Zero)
 		{
-			string[] files = Directory.GetFiles(getFolder(path), Path.GetFileName(path));
-			if (files.Length == 0) throw new FileNotFoundException("No file found: " + path);
-			Array.Sort(files, StringComparer.Ordinal);
-			operation->frames = files.Length;
+			bool capture = operation->type == ScriptOperationType.OpenCapture;
+			string input = capture ? "-f v4l2 -i /dev/video" + getOperationArgument(operation, ArgumentLabel.None) : (operation->type == ScriptOperationType.OpenImage ? "-f image2 -pattern_type glob" : "") + " -i \"" + path + "\"";
+			Process probe = startProgram("ffprobe", "-v error -select_streams v -show_entries stream=width,height,r_frame_rate,nb_read_frames" + (capture ? "" : " -count_frames") + " -of csv=p=0 " + input);
+			string[] info = probe.StandardOutput.ReadToEnd().Split(',', '/');
+			string error = probe.StandardError.ReadToEnd();
+			if (error != "") throw new IOException(error);
+			sourceWidth = int.Parse(info[0]);
+			sourceHeight = int.Parse(info[1]);
+			sourceFps = double.Parse(info[2]) / double.Parse(info[3]);
+			int.TryParse(info[4], out operation->frames);
 			operation->frame = 0;
-			operation->source = toHandle(files);
+			operation->source = toHandle(startProgram("ffmpeg", "-v error " + input + " -f rawvideo -pix_fmt bgr24 -"));
 		}
-		if (operation->frame >= operation->frames)
+		Mat_create(output, sourceHeight, sourceWidth, 3);
+		byte[] frame = new byte[Mat_size(output)];
+		int count = 0;
+		for (int n = 1; n > 0 && count < frame.Length; count += n) n = ((Process)fromHandle(operation->source)).StandardOutput.BaseStream.Read(frame, count, frame.Length - count);
+		if (count < frame.Length)
 		{
 			ScriptOperation_close(operation);
 			return true;
 		}
-		string file = ((string[])fromHandle(operation->source))[operation->frame];
-		using (Bitmap bitmap = new Bitmap(file))
-		{
-			Mat_fromBitmap(output, bitmap);
-		}
-		observer.showStatus(Path.GetFileName(file), operation->frame, operation->frames, true);
-		sourceWidth = output->cols;
-		sourceHeight = output->rows;
+		Marshal.Copy(frame, 0, (IntPtr)output->data, count);
+		if (operation->frames > 0) observer.showStatus(operation->frame, operation->frames);
+		else observer.showStatus(operation->frame);
 		sourceFrameNumber = operation->frame++;
 		processOperations(&operation->innerOperations, operation);
 		return false;

@@ -38,27 +38,20 @@ public partial class ScriptProcessing: IDisposable
 	public unsafe ScriptProcessing(Observer observer)
 	{
 		this.observer = observer;
-		this.scriptOperations = (ScriptOperations *)alloc(sizeof(ScriptOperations));
-		this.imageList = (ImageItemList *)alloc(sizeof(ImageItemList));
-		this.backgroundBuffer = (AverageBuffer *)alloc(sizeof(AverageBuffer));
-		this.averageBuffer = (AverageBuffer *)alloc(sizeof(AverageBuffer));
-		this.imageSeries = (ImageSeries *)alloc(sizeof(ImageSeries));
-		this.accumBuffer = (AccumBuffer *)alloc(sizeof(AccumBuffer));
-		this.imageTrackers = (ImageTrackers *)alloc(sizeof(ImageTrackers));
-		this.dummyImage = (cv.Mat *)alloc(sizeof(cv.Mat));
+		this.scriptOperations = alloc<ScriptOperations>();
+		this.imageList = alloc<ImageItemList>();
+		this.backgroundBuffer = alloc<AverageBuffer>();
+		this.averageBuffer = alloc<AverageBuffer>();
+		this.imageSeries = alloc<ImageSeries>();
+		this.accumBuffer = alloc<AccumBuffer>();
+		this.imageTrackers = alloc<ImageTrackers>();
+		this.dummyImage = alloc<cv.Mat>();
 	}
 
 	public unsafe void cleanup()
 	{
 		this.reset();
-		Marshal.FreeHGlobal((IntPtr)this.scriptOperations);
-		Marshal.FreeHGlobal((IntPtr)this.imageList);
-		Marshal.FreeHGlobal((IntPtr)this.backgroundBuffer);
-		Marshal.FreeHGlobal((IntPtr)this.averageBuffer);
-		Marshal.FreeHGlobal((IntPtr)this.imageSeries);
-		Marshal.FreeHGlobal((IntPtr)this.accumBuffer);
-		Marshal.FreeHGlobal((IntPtr)this.imageTrackers);
-		Marshal.FreeHGlobal((IntPtr)this.dummyImage);
+		foreach (IntPtr memory in new IntPtr[] { (IntPtr)this.scriptOperations, (IntPtr)this.imageList, (IntPtr)this.backgroundBuffer, (IntPtr)this.averageBuffer, (IntPtr)this.imageSeries, (IntPtr)this.accumBuffer, (IntPtr)this.imageTrackers, (IntPtr)this.dummyImage }) Marshal.FreeHGlobal(memory);
 	}
 
 	public unsafe void reset() 

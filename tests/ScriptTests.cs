@@ -62,6 +62,17 @@ public class ScriptTests : Observer
 	}
 
 	[Fact]
+	public void VideoRoundTripKeepsFramesAndSize()
+	{
+		for (int i = 0; i < 3; i++) image("v" + i + ".png", 8, 6, (x, y) => Color.Gray);
+		run("OpenImage(v?.png)\n\tSaveVideo(v.avi, Fps=5)");
+		run("OpenVideo(v.avi)\n\tSaveImage(o*.png)");
+		Assert.Empty(errors);
+		Assert.Equal(3, Directory.GetFiles(folder, "o*.png").Length);
+		Assert.Equal(new Size(8, 6), new Bitmap(Path.Combine(folder, "o0002.png")).Size);
+	}
+
+	[Fact]
 	public void AbortStopsALongRun()
 	{
 		image("w.png", 1, 1, (x, y) => Color.White);
