@@ -1,5 +1,3 @@
-using BioImageOperation;
-
 namespace BioImageOperation
 {
     /// <summary>
@@ -16,19 +14,4 @@ namespace BioImageOperation
     public unsafe struct AccumBuffer
     {
     }
-}
-
-public static unsafe partial class Globals
-{
-	public static void AverageBuffer_reset(AverageBuffer *buffer)
-	{
-	}
-
-	public static void ImageSeries_reset(ImageSeries *series)
-	{
-	}
-
-	public static void AccumBuffer_reset(AccumBuffer *buffer)
-	{
-	}
 }

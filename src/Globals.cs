@@ -11,7 +11,7 @@ using System.Threading;
 using BioImageOperation;
 
 /// <summary>C-style functions over the engine's unmanaged structs.</summary>
-public static unsafe partial class Globals
+public static unsafe class Globals
 {
 	public enum ArgumentLabel { None, Label, Width, Height, ColorMode, Display, Fps }
 
@@ -25,6 +25,11 @@ public static unsafe partial class Globals
 	public static T *alloc<T>() where T : unmanaged
 	{
 		return (T *)alloc(sizeof(T));
+	}
+
+	public static void free(void *memory)
+	{
+		Marshal.FreeHGlobal((IntPtr)memory);
 	}
 
 	public static IntPtr toHandle(object value)
@@ -63,7 +68,7 @@ public static unsafe partial class Globals
 
 	public static void Mat_free(cv.Mat *image)
 	{
-		Marshal.FreeHGlobal((IntPtr)image->data);
+		free(image->data);
 		*image = new cv.Mat();
 	}
 
@@ -169,8 +174,8 @@ public static unsafe partial class Globals
 			process.StandardInput.Close();
 			process.StandardOutput.Close();
 			process.WaitForExit();
+			process.Dispose();
 		}
-		(fromHandle(handle) as IDisposable)?.Dispose();
 		freeHandle(handle);
 	}
 
@@ -193,7 +198,7 @@ public static unsafe partial class Globals
 			freeHandle(operation->line);
 			freeHandle(operation->arguments);
 		}
-		Marshal.FreeHGlobal((IntPtr)operations->operations);
+		free(operations->operations);
 		*operations = new ScriptOperations();
 	}
 
@@ -219,8 +224,28 @@ public static unsafe partial class Globals
 			list->first = item->next;
 			Mat_free(&item->image);
 			freeHandle(item->label);
-			Marshal.FreeHGlobal((IntPtr)item);
+			free(item);
 		}
+	}
+
+	public static void AverageBuffer_reset(AverageBuffer *buffer)
+	{
+	}
+
+	public static void ImageSeries_reset(ImageSeries *series)
+	{
+	}
+
+	public static void AccumBuffer_reset(AccumBuffer *buffer)
+	{
+	}
+
+	public static void ImageTrackers_reset(ImageTrackers *trackers)
+	{
+	}
+
+	public static void ImageTracker_clearTrackers(ImageTrackers *trackers)
+	{
 	}
 
 	public static Process startProgram(string name, string arguments)

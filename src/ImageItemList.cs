@@ -1,6 +1,6 @@
 namespace BioImageOperation {
     /// <summary>
-    /// Declared unsafe so members may use pointers; a linked list of labelled images.
+    /// Declared unsafe so members may use pointers.
     /// </summary>
     public unsafe struct ImageItemList {
         internal ImageItem *first;

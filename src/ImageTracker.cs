@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using BioImageOperation;
 
 namespace BioImageOperation {
     /// <summary>
@@ -11,15 +10,4 @@ namespace BioImageOperation {
     }
     unsafe struct ImageTracker {
     }
-}
-
-public static unsafe partial class Globals
-{
-	public static void ImageTrackers_reset(ImageTrackers *trackers)
-	{
-	}
-
-	public static void ImageTracker_clearTrackers(ImageTrackers *trackers)
-	{
-	}
 }

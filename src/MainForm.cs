@@ -42,10 +42,7 @@ namespace BioImageOperation
 				scriptProcessing.startProcess(filePath, scriptText.Text);
 			};
 			abortButton.Click += (sender, e) => scriptProcessing.doAbort(true);
-			FormClosing += (sender, e) =>
-			{
-				if (!startButton.Enabled) scriptProcessing.doAbort(true);
-			};
+			FormClosing += (sender, e) => scriptProcessing.doAbort(true);
 		}
 
 		void run(Action action)

@@ -44,9 +44,7 @@ public partial class ScriptProcessing
 				case ScriptOperationType.SaveVideo:
 					image = getLabelOrCurrentImage(operation, image, true);
 					if (operation->source == IntPtr.Zero) operation->source = toHandle(startProgram("ffmpeg", "-v error -y -f rawvideo -pix_fmt " + (image->channels == 1 ? "gray" : image->channels == 3 ? "bgr24" : "bgra") + " -s " + image->cols + "x" + image->rows + " -r " + getOperationArgument(operation, ArgumentLabel.Fps, sourceFps).ToString(CultureInfo.InvariantCulture) + " -i - \"" + path + "\""));
-					byte[] frame = new byte[Mat_size(image)];
-					Marshal.Copy((IntPtr)image->data, frame, 0, frame.Length);
-					((Process)fromHandle(operation->source)).StandardInput.BaseStream.Write(frame, 0, frame.Length);
+					new UnmanagedMemoryStream(image->data, Mat_size(image)).CopyTo(((Process)fromHandle(operation->source)).StandardInput.BaseStream);
 					break;
 				case ScriptOperationType.ShowImage:
 					observer.displayImage(getLabelOrCurrentImage(operation, image, false), getOperationArgument(operation, ArgumentLabel.Display, 0));
@@ -94,15 +92,13 @@ public partial class ScriptProcessing
 			operation->source = toHandle(startProgram("ffmpeg", "-v error " + input + " -f rawvideo -pix_fmt bgr24 -"));
 		}
 		Mat_create(output, sourceHeight, sourceWidth, 3);
-		byte[] frame = new byte[Mat_size(output)];
-		int count = 0;
-		for (int n = 1; n > 0 && count < frame.Length; count += n) n = ((Process)fromHandle(operation->source)).StandardOutput.BaseStream.Read(frame, count, frame.Length - count);
-		if (count < frame.Length)
+		byte[] frame = new BinaryReader(((Process)fromHandle(operation->source)).StandardOutput.BaseStream).ReadBytes(Mat_size(output));
+		if (frame.Length < Mat_size(output))
 		{
 			ScriptOperation_close(operation);
 			return true;
 		}
-		Marshal.Copy(frame, 0, (IntPtr)output->data, count);
+		Marshal.Copy(frame, 0, (IntPtr)output->data, frame.Length);
 		if (operation->frames > 0) observer.showStatus(operation->frame, operation->frames);
 		else observer.showStatus(operation->frame);
 		sourceFrameNumber = operation->frame++;

@@ -37,7 +37,7 @@ namespace BioImageOperation {
     }
 
     /// <summary>
-    /// Declared unsafe so members may use pointers; line, arguments and source are GCHandles.
+    /// Declared unsafe so members may use pointers.
     /// </summary>
     public unsafe struct ScriptOperation {
         public ScriptOperationType type;

@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using BioImageOperation;
@@ -51,7 +50,14 @@ public partial class ScriptProcessing: IDisposable
 	public unsafe void cleanup()
 	{
 		this.reset();
-		foreach (IntPtr memory in new IntPtr[] { (IntPtr)this.scriptOperations, (IntPtr)this.imageList, (IntPtr)this.backgroundBuffer, (IntPtr)this.averageBuffer, (IntPtr)this.imageSeries, (IntPtr)this.accumBuffer, (IntPtr)this.imageTrackers, (IntPtr)this.dummyImage }) Marshal.FreeHGlobal(memory);
+		free(this.scriptOperations);
+		free(this.imageList);
+		free(this.backgroundBuffer);
+		free(this.averageBuffer);
+		free(this.imageSeries);
+		free(this.accumBuffer);
+		free(this.imageTrackers);
+		free(this.dummyImage);
 	}
 
 	public unsafe void reset() 

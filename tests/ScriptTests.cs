@@ -42,12 +42,15 @@ public class ScriptTests : Observer
 	[Fact]
 	public void FrameSeriesRunsIndentedLinesPerFrame()
 	{
-		for (int i = 0; i < 3; i++) image("in" + i + ".png", 4, 3, (x, y) => Color.FromArgb(i * 50, x * 10, y * 20));
-		Assert.True(run("OpenImage(in?.png)\n\tStoreImage(frame)\n\tSaveImage(out*.png)\nCreateImage(Width=2, Height=2)\nShowImage(Display=1)\nGetImage(frame)\nSaveImage(last.png)"));
+		for (int i = 0; i < 3; i++) image("in" + i + ".png", 8, 6, (x, y) => Color.FromArgb(i * 50, x * 10, y * 20));
+		Assert.True(run("OpenImage(in?.png)\n\tStoreImage(frame)\n\tSaveImage(out*.png)\n\tSaveVideo(v.avi, Fps=5)\nCreateImage(Width=2, Height=2)\nShowImage(Display=1)\nGetImage(frame)\nSaveImage(last.png)"));
+		run("OpenVideo(v.avi)\n\tSaveImage(v*.png)");
 		Assert.Empty(errors);
 		for (int i = 0; i < 3; i++) Assert.Equal(Color.FromArgb(i * 50, 30, 40), pixel("out000" + i + ".png", 3, 2));
 		Assert.Equal(Color.FromArgb(100, 10, 0), pixel("last.png", 1, 0));
 		Assert.Equal(new[] { "display 1 2x2" }, shown);
+		Assert.Equal(3, Directory.GetFiles(folder, "v*.png").Length);
+		Assert.Equal(new Size(8, 6), new Bitmap(Path.Combine(folder, "v0002.png")).Size);
 	}
 
 	[Theory]
@@ -59,17 +62,6 @@ public class ScriptTests : Observer
 		Assert.False(run("CreateImage(Width=1, Height=1)\nSaveImage(a.png)\n\t" + line));
 		Assert.Contains(line, Assert.Single(errors));
 		Assert.False(File.Exists(Path.Combine(folder, "a.png")));
-	}
-
-	[Fact]
-	public void VideoRoundTripKeepsFramesAndSize()
-	{
-		for (int i = 0; i < 3; i++) image("v" + i + ".png", 8, 6, (x, y) => Color.Gray);
-		run("OpenImage(v?.png)\n\tSaveVideo(v.avi, Fps=5)");
-		run("OpenVideo(v.avi)\n\tSaveImage(o*.png)");
-		Assert.Empty(errors);
-		Assert.Equal(3, Directory.GetFiles(folder, "o*.png").Length);
-		Assert.Equal(new Size(8, 6), new Bitmap(Path.Combine(folder, "o0002.png")).Size);
 	}
 
 	[Fact]
