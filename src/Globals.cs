@@ -78,6 +78,14 @@ public static unsafe class Globals
 		Buffer.MemoryCopy(source->data, dest->data, Mat_size(dest), Mat_size(dest));
 	}
 
+	public static void Mat_calculate(cv.Mat *image, cv.Mat *other, Func<int, int, double> calculate)
+	{
+		for (int i = 0; i < Mat_size(image); i++)
+		{
+			image->data[i] = (byte)Math.Max(0, Math.Min(255, calculate(image->data[i], other->data[other->channels == image->channels ? i : i / image->channels * other->channels])));
+		}
+	}
+
 	public static Bitmap Mat_toBitmap(cv.Mat *image)
 	{
 		Bitmap bitmap = new Bitmap(image->cols, image->rows, PixelFormat.Format32bppArgb);

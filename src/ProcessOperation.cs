@@ -18,6 +18,7 @@ public partial class ScriptProcessing
 		cv.Mat *output = &operation->image;
 		string argument = getOperationArgument(operation, ArgumentLabel.None);
 		string path = Path.Combine(basePath, argument ?? "");
+		cv.Mat *labelImage = getLabelOrCurrentImage(operation, image, false);
 		try
 		{
 			if (debugMode) observer.showStatus((string)fromHandle(operation->line), 0);
@@ -47,13 +48,20 @@ public partial class ScriptProcessing
 					new UnmanagedMemoryStream(image->data, Mat_size(image)).CopyTo(((Process)fromHandle(operation->source)).StandardInput.BaseStream);
 					break;
 				case ScriptOperationType.ShowImage:
-					observer.displayImage(getLabelOrCurrentImage(operation, image, false), getOperationArgument(operation, ArgumentLabel.Display, 0));
+					observer.displayImage(labelImage, getOperationArgument(operation, ArgumentLabel.Display, 0));
 					break;
 				case ScriptOperationType.StoreImage:
 					Mat_copy(ImageItemList_findLabel(imageList, argument, true), image);
 					break;
 				case ScriptOperationType.GetImage:
-					Mat_copy(output, getLabelOrCurrentImage(operation, image, false));
+					Mat_copy(output, labelImage);
+					break;
+				case ScriptOperationType.Threshold:
+					double level = double.Parse(argument, CultureInfo.InvariantCulture);
+					Mat_calculate(output, image, (value, other) => value >= level * 255 ? 255 : 0);
+					break;
+				case ScriptOperationType.Difference:
+					Mat_calculate(output, labelImage, (value, other) => value - other);
 					break;
 				case ScriptOperationType.Wait:
 					Thread.Sleep(int.Parse(argument));

@@ -65,6 +65,16 @@ public class ScriptTests : Observer
 	}
 
 	[Fact]
+	public void ValueOperationsSaturate()
+	{
+		image("c.png", 1, 1, (x, y) => Color.FromArgb(200, 100, 50));
+		run("OpenImage(c.png)\nStoreImage(c)\nThreshold(0.5)\nSaveImage(t.png)\nDifference(c)\nSaveImage(d.png)\nThreshold(abc)");
+		Assert.Equal(Color.FromArgb(255, 0, 0), pixel("t.png", 0, 0));
+		Assert.Equal(Color.FromArgb(55, 0, 0), pixel("d.png", 0, 0));
+		Assert.Contains("FormatException", Assert.Single(errors));
+	}
+
+	[Fact]
 	public void AbortStopsALongRun()
 	{
 		image("w.png", 1, 1, (x, y) => Color.White);
