@@ -195,6 +195,7 @@ public partial class ScriptProcessing: IDisposable
 				// is forced to stop.
 				Thread.Sleep(100);
 				thread.Abort();	
+				thread.Join();
 			}
 		}
 		

@@ -82,7 +82,7 @@ public class ScriptTests : Observer
 		Assert.True(processing.startProcess(Path.Combine(folder, "script.txt"), "OpenImage(w.png)\n\tWait(10000)\nSaveImage(a.png)"));
 		Thread.Sleep(300);
 		processing.doAbort(true);
-		processing.processThread.Join();
+		Assert.False(processing.processThread.IsAlive);
 		Assert.InRange(watch.ElapsedMilliseconds, 0, 5000);
 		Assert.False(File.Exists(Path.Combine(folder, "a.png")));
 		Assert.Empty(errors);
