@@ -97,9 +97,8 @@ public partial class ScriptProcessing: IDisposable
 			
 			observer.resetProgressTimer();
 			
-			Thread thread = new Thread(new ThreadStart(processThreadMethod));
-			this.processThread = thread;
-			thread.Start();
+			this.processThread = new Thread(processThreadMethod);
+			this.processThread.Start();
 		}
 		catch (Exception e) 
 		{ 
@@ -122,11 +121,9 @@ public partial class ScriptProcessing: IDisposable
 		this.doAbort(false);
 	}
 	
-	public unsafe void processOperations(ScriptOperations *operations, ScriptOperation *prevOperation0)
+	public unsafe void processOperations(ScriptOperations *operations, ScriptOperation *prevOperation)
 	{
 		ScriptOperation *operation;
-
-		ScriptOperation *prevOperation = prevOperation0;
 
 		if (!this.abort)
 		{
@@ -172,11 +169,9 @@ public partial class ScriptProcessing: IDisposable
 
 	public double getTime(int frame)
 	{
-		double fps = this.sourceFps;
-		
 		// A frame rate of zero or less returns the frame number unchanged; at 25 fps, frame 50
 		// gives 2.0.
-		if (fps > 0) return frame/fps;
+		if (this.sourceFps > 0) return frame/this.sourceFps;
 		
 		return frame;
 	}
