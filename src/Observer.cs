@@ -1,12 +1,12 @@
 using System.Runtime.InteropServices;
 
 namespace BioImageOperation {
+    /// <summary>
+    /// Callbacks through which processing reports status, progress, images and errors to the
+    /// user interface.
+    /// </summary>
     public interface Observer {
 
-        /// <summary>
-        /// Callbacks through which processing reports status, progress, images and errors to the
-        /// user interface.
-        /// </summary>
         void resetUI();
 
         void resetImages();
